@@ -19,7 +19,7 @@ namespace CSMTestApp
 
     class Program
     {
-        private const string FrontdoorUrl = "https://management.azure.com";
+        private static readonly string FrontdoorUrl = Environment.GetEnvironmentVariable("FRONTDOOR_URL") ?? "https://management.azure.com";
         private const string AADUrl = "https://login.windows.net/";
         private const string ResourceProviderApiVersion = "2018-01-01";
         private const string FrontdoorApiVersion = "2014-01-01";
