@@ -118,7 +118,7 @@ namespace CSMTestApp.Tests
             Process stub = null, app = null;
             try
             {
-                stub = Mono("stubs/Frontdoor/bin/Debug/net48/Frontdoor.exe", port + (dataFile == null ? "" : " " + Path.Combine(Root, dataFile)));
+                stub = Process.Start(MonoStart("stubs/Frontdoor/bin/Debug/net48/Frontdoor.exe", port + (dataFile == null ? "" : " " + Path.Combine(Root, dataFile))));
                 Assert.StartsWith("Listening on", stub.StandardOutput.ReadLine());
 
                 var startInfo = MonoStart("src/bin/Debug/net48/CSMTestApp.exe", "");
@@ -144,11 +144,6 @@ namespace CSMTestApp.Tests
                     process?.Dispose();
                 }
             }
-        }
-
-        private static Process Mono(string exe, string arguments)
-        {
-            return Process.Start(MonoStart(exe, arguments));
         }
 
         private static ProcessStartInfo MonoStart(string exe, string arguments)

@@ -32,10 +32,8 @@ namespace Frontdoor
                 var context = listener.GetContext();
                 try
                 {
-                    HttpStatusCode status;
-                    JToken body = Handle(data, context.Request, out status);
+                    JToken body = Handle(data, context.Request, context.Response);
                     byte[] bytes = Encoding.UTF8.GetBytes(body.ToString(Formatting.None));
-                    context.Response.StatusCode = (int)status;
                     context.Response.ContentType = "application/json; charset=utf-8";
                     context.Response.ContentLength64 = bytes.Length;
                     context.Response.OutputStream.Write(bytes, 0, bytes.Length);
@@ -49,22 +47,22 @@ namespace Frontdoor
             }
         }
 
-        private static JToken Handle(JObject data, HttpListenerRequest request, out HttpStatusCode status)
+        // Returns the body to send; the status stays 200 unless an error sets it on the response.
+        private static JToken Handle(JObject data, HttpListenerRequest request, HttpListenerResponse response)
         {
             string tenantId = TenantOf(request.Headers["Authorization"]);
             if (tenantId == null)
             {
-                return Error(HttpStatusCode.Unauthorized, "AuthenticationFailed", "The request carries no readable bearer token.", out status);
+                return Error(response, HttpStatusCode.Unauthorized, "AuthenticationFailed", "The request carries no readable bearer token.");
             }
 
             if (string.IsNullOrEmpty(request.QueryString["api-version"]))
             {
-                return Error(HttpStatusCode.BadRequest, "MissingApiVersionParameter", "The api-version query parameter (?api-version=) is required for all requests.", out status);
+                return Error(response, HttpStatusCode.BadRequest, "MissingApiVersionParameter", "The api-version query parameter (?api-version=) is required for all requests.");
             }
 
             var tenants = data["tenants"].Children<JObject>().ToList();
             string path = request.Url.AbsolutePath.TrimEnd('/');
-            status = HttpStatusCode.OK;
             if (request.HttpMethod == "GET" && path == "/tenants")
             {
                 return new JObject { { "value", new JArray(tenants.Select(t => new JObject { { "id", "/tenants/" + t["tenantId"] }, { "tenantId", t["tenantId"] } })) } };
@@ -79,24 +77,25 @@ namespace Frontdoor
             // A GET reads the resource itself; a POST runs the action named by the last path segment.
             string resourceId = path;
             string action = null;
-            if (request.HttpMethod == "POST" && path.Contains("/"))
+            int lastSlash = path.LastIndexOf('/');
+            if (request.HttpMethod == "POST" && lastSlash >= 0)
             {
-                resourceId = path.Substring(0, path.LastIndexOf('/'));
-                action = path.Substring(path.LastIndexOf('/') + 1);
+                resourceId = path.Substring(0, lastSlash);
+                action = path.Substring(lastSlash + 1);
             }
 
             var resource = data["resources"].FirstOrDefault(r => SameId(r["id"], resourceId));
             JToken body = resource == null ? null : action == null ? resource["body"] : resource["actions"][action];
             if (body == null)
             {
-                return Error(HttpStatusCode.NotFound, "ResourceNotFound", string.Format("The resource '{0}' was not found.", path), out status);
+                return Error(response, HttpStatusCode.NotFound, "ResourceNotFound", string.Format("The resource '{0}' was not found.", path));
             }
 
             string subscriptionId = resourceId.Split('/')[2];
             var owner = tenants.FirstOrDefault(t => t["subscriptions"].Any(s => SameId(s["subscriptionId"], subscriptionId)));
             if (owner == null || !SameId(owner["tenantId"], tenantId))
             {
-                return Error(HttpStatusCode.Unauthorized, "InvalidAuthenticationTokenTenant", string.Format("The access token is from the wrong issuer: tenant '{0}' does not own subscription '{1}'.", tenantId, subscriptionId), out status);
+                return Error(response, HttpStatusCode.Unauthorized, "InvalidAuthenticationTokenTenant", string.Format("The access token is from the wrong issuer: tenant '{0}' does not own subscription '{1}'.", tenantId, subscriptionId));
             }
 
             return body;
@@ -122,9 +121,9 @@ namespace Frontdoor
             return string.Equals((string)id, other, StringComparison.OrdinalIgnoreCase);
         }
 
-        private static JToken Error(HttpStatusCode status, string code, string message, out HttpStatusCode statusOut)
+        private static JToken Error(HttpListenerResponse response, HttpStatusCode status, string code, string message)
         {
-            statusOut = status;
+            response.StatusCode = (int)status;
             return new JObject { { "error", new JObject { { "code", code }, { "message", message } } } };
         }
     }
