@@ -56,8 +56,15 @@ namespace CSMTestApp
                 var authResult = GetAuthorizationResult(tokenCache: tokenCache);
 
                 // Result blocks the console thread until the chooser finishes; a console app has
-                // no synchronization context, so this does not deadlock.
-                var authHeaders = SubscriptionChooser(authResult, tokenCache).Result;
+                // no synchronization context, so this does not deadlock. A failed sign-in, no
+                // subscription or an invalid index leaves no subscription to use.
+                var authHeaders = authResult == null ? null : SubscriptionChooser(authResult, tokenCache).Result;
+                if (authHeaders == null)
+                {
+                    Console.WriteLine("No subscription chosen, please restart the tool");
+                    Console.ReadKey();
+                    return;
+                }
 
                 inputSubscriptionId = authHeaders.Item1;
                 authorizationHeader = authHeaders.Item2;
@@ -198,8 +205,12 @@ namespace CSMTestApp
                     // Get the tenant Id from the auth Challenge which is the path in tenantAuthorization, then acquire token for it
                     var authResult = GetAuthorizationResult(tenantUri.AbsolutePath.Trim('/'));
 
-                    // Returns null-reference failure if token acquisition failed, because
-                    // GetAuthorizationResult swallows exceptions and returns null.
+                    // GetAuthorizationResult prints the error and returns null if token acquisition failed.
+                    if (authResult == null)
+                    {
+                        throw new InvalidOperationException("Failure acquiring a token for the subscription's tenant.");
+                    }
+
                     return authResult.CreateAuthorizationHeader();
                 }
 
@@ -330,6 +341,12 @@ namespace CSMTestApp
                     {
                         // scope the auth result to the new tenant, using the same userId if present
                         var authResultForTenant = GetAuthorizationResult(tenantId, tokenCache, authResult.UserInfo.UserId);
+
+                        // A tenant whose token could not be acquired (the error is printed) lists no subscriptions.
+                        if (authResultForTenant == null)
+                        {
+                            continue;
+                        }
 
                         // with new auth results set the default request headers
                         using (var subscriptionClient = new HttpClient())

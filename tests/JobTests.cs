@@ -69,11 +69,13 @@ namespace CSMTestApp.Tests
             Assert.EndsWith(Menu + "\nInvalid input given, please restart tool\n", output);
         }
 
+        // The first tenant of single.json has no id, so no token can be had for it: it is skipped.
         [Fact]
         public void SingleSubscription_IsTakenWithoutAskingForAnIndex()
         {
             string output = Run("tests/data/single.json", SingleResourceUri, "q");
 
+            Assert.StartsWith("The authority names no tenant: https://login.windows.net/\n", output);
             Assert.DoesNotContain("Choose subscription by index", output);
             Assert.Contains("Status: OK\n    {\n      \"name\": \"order-0009\"\n    }\n", output);
         }

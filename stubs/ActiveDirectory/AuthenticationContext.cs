@@ -49,8 +49,13 @@ namespace Microsoft.IdentityModel.Clients.ActiveDirectory
 
         public AuthenticationContext(string authority, bool validateAuthority, IDictionary<TokenCacheKey, string> tokenCache)
         {
-            // The tenant is the authority's last path segment: "common" or a tenant id.
+            // The tenant is the authority's last path segment: "common" or a tenant id. An authority
+            // without one is refused, so no token can be had for it.
             this.tenantId = new Uri(authority).AbsolutePath.Trim('/');
+            if (this.tenantId.Length == 0)
+            {
+                throw new ArgumentException("The authority names no tenant: " + authority, "authority");
+            }
         }
 
         public AuthenticationResult AcquireToken(string resource, string clientId, Uri redirectUri, string userId)
