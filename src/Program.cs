@@ -98,8 +98,8 @@ namespace CSMTestApp
             while (true)
             {
                 Console.WriteLine("Press 1 to get credentials, 2 to get shipping label and any other key to exist");
-                string cmd = Console.ReadLine();
-                // Console.ReadLine returns null at end of input, so ToLower would throw there.
+                // Console.ReadLine returns null at end of input, which leaves the loop like any other key.
+                string cmd = Console.ReadLine() ?? string.Empty;
                 if (cmd.ToLower() == "1")
                 {
                     Console.WriteLine("Get Credentials action:");
@@ -301,10 +301,16 @@ namespace CSMTestApp
 
             var responseMessage = await httpClient.GetAsync(requestUri);
 
+            // An error status is printed, and nothing is listed.
+            if (!responseMessage.IsSuccessStatusCode)
+            {
+                PrintResponse(responseMessage);
+                return new string[0];
+            }
+
             string responseContentString = await responseMessage.Content.ReadAsStringAsync();
 
-            // Expects a top-level object with a "value" array; another body shape gives a null or
-            // cast failure here.
+            // Expects a top-level object with a "value" array.
             return
                 ((JObject)FromJson<JObject>(responseContentString)).Value<JArray>("value")
                 .Select(tenant => tenant.Value<string>("tenantId"))
@@ -318,6 +324,13 @@ namespace CSMTestApp
             requestUri = AppendApiVersion(requestUri, FrontdoorApiVersion);
 
             var responseMessage = await httpClient.GetAsync(requestUri);
+
+            // An error status is printed, and nothing is listed.
+            if (!responseMessage.IsSuccessStatusCode)
+            {
+                PrintResponse(responseMessage);
+                return new string[0];
+            }
 
             string responseContentString = await responseMessage.Content.ReadAsStringAsync();
 
@@ -378,10 +391,9 @@ namespace CSMTestApp
                         }
                         Console.Write("Choose subscription by index: ");
 
-                        // Parse throws on non-numeric input and the indexer throws for an index
-                        // outside 0 to Count-1; nothing here re-prompts.
-                        var index = int.Parse(Console.ReadLine());
-                        return subscriptionIds[index];
+                        // Non-numeric input or an index outside 0 to Count-1 chooses none.
+                        int index;
+                        return int.TryParse(Console.ReadLine(), out index) && index >= 0 && index < subscriptionIds.Count ? subscriptionIds[index] : null;
                     }
                     else
                     {
@@ -414,10 +426,13 @@ namespace CSMTestApp
                 }
                 catch (InvalidCastException)
                 {
-                    // A body that is not valid JSON throws a parse error here, which is not
-                    // caught.
                     Console.WriteLine(IndentLines(ToJson(FromJson<JValue>(responseContentString)), indentSpaces));
                 }
+            }
+            catch (JsonException)
+            {
+                // A body that is not JSON, such as an error page, is printed as it is.
+                Console.WriteLine(IndentLines(responseContentString, indentSpaces));
             }
         }
 
