@@ -276,8 +276,6 @@ namespace CSMTestApp
                     // Errors are only printed here; callers receive null and must cope with it.
                     Console.WriteLine(exception.Message);
                 }
-
-                return;
             });
 
             // AcquireToken may show an interactive sign-in window, which needs a single-threaded
@@ -312,15 +310,14 @@ namespace CSMTestApp
 
             // Expects a top-level object with a "value" array.
             return
-                ((JObject)FromJson<JObject>(responseContentString)).Value<JArray>("value")
+                FromJson<JObject>(responseContentString).Value<JArray>("value")
                 .Select(tenant => tenant.Value<string>("tenantId"))
                 .ToArray();
         }
 
         private static async Task<string[]> GetSubscriptionIds(HttpClient httpClient)
         {
-            string requestUri;
-            requestUri = String.Format("{0}/subscriptions", FrontdoorUrl);
+            string requestUri = string.Format("{0}/subscriptions", FrontdoorUrl);
             requestUri = AppendApiVersion(requestUri, FrontdoorApiVersion);
 
             var responseMessage = await httpClient.GetAsync(requestUri);
@@ -335,7 +332,7 @@ namespace CSMTestApp
             string responseContentString = await responseMessage.Content.ReadAsStringAsync();
 
             return
-                ((JObject)FromJson<JObject>(responseContentString)).Value<JArray>("value")
+                FromJson<JObject>(responseContentString).Value<JArray>("value")
                 .Select(tenant => tenant.Value<string>("subscriptionId"))
                 .ToArray();
         }
@@ -385,7 +382,7 @@ namespace CSMTestApp
                     if (subscriptionIds.Skip(1).Any())
                     {
                         // if we have more than one context return a set to the user for them to choose
-                        for (int i = 0; i < (subscriptionIds.Count); i++)
+                        for (int i = 0; i < subscriptionIds.Count; i++)
                         {
                             Console.WriteLine(" {0}: {1}", i, subscriptionIds[i].Item1);
                         }
