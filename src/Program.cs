@@ -333,7 +333,7 @@ namespace CSMTestApp
 
             return
                 FromJson<JObject>(responseContentString).Value<JArray>("value")
-                .Select(tenant => tenant.Value<string>("subscriptionId"))
+                .Select(subscription => subscription.Value<string>("subscriptionId"))
                 .ToArray();
         }
 
